@@ -23,7 +23,7 @@ public class GenerationTests : GameTest
         ZoneSystem.instance.GenerateLocations();
         Assert.Equal(new Vector3(192f, 40f, 0f), Assert.Single(Instances(name)).m_position);
 
-        Restart(Discs((0f, 26f)), 2, name);
+        Restart(Discs((0f, 26f)), -World, name);
         ZoneSystem.instance.GenerateLocations();
         Assert.Equal(new Vector3(0f, 40f, 0f), Assert.Single(Instances(name)).m_position);
     }
@@ -56,20 +56,20 @@ public class GenerationTests : GameTest
         ZoneSystem.instance.GenerateLocations();
         Vector3 position = Assert.Single(Instances(name)).m_position;
 
-        Restart(Flat, 1, name);
+        Restart(Flat, World, name);
         SiteRecord site = Assert.Single(Sites());
         Assert.Equal((name, 10f, 12f, 14f, 16f, true), (site.Name, site.Platform, site.Protection, site.Vegetation, site.Clutter, site.Smooth));
         Assert.Equal(position, site.Center);
         Assert.Equal(128, site.Widths.Length);
-        string file = Path.Combine(Config, "MelteRo", "world_1.terrain");
+        string file = SiteFile;
         DateTime written = File.GetLastWriteTimeUtc(file);
         byte[] saved = File.ReadAllBytes(file);
 
-        Restart(Flat, 1, name);
+        Restart(Flat, World, name);
         Assert.Equal(written, File.GetLastWriteTimeUtc(file));
 
         File.WriteAllBytes(file, new byte[] { 7, 0, 0, 0, 1 });
-        Restart(Flat, 1, name);
+        Restart(Flat, World, name);
         Assert.Contains(Logged, line => line.StartsWith("[Warning:MelteRo] Could not load saved location terrain"));
         Assert.Equal(saved, File.ReadAllBytes(file));
     }

@@ -229,6 +229,8 @@ public sealed class ZoneSystem : MonoBehaviour
         try
         {
             GameObject spawned = Instantiate(location.m_prefab.Asset, pos, rot);
+            // Networked objects stand on their own in the world, apart from the location's root.
+            foreach (ZNetView view in spawned.GetComponentsInChildren<ZNetView>()) view.transform.SetParent(null, true);
             if (mode != SpawnMode.Client)
                 Instantiate(m_locationProxyPrefab, pos, rot).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_location, location.m_prefabName.GetStableHashCode());
             return spawned;
