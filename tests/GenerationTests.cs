@@ -11,14 +11,14 @@ public class GenerationTests : GameTest
     private static Func<float, float, float> Discs(params (float X, float Radius)[] discs) =>
         (x, z) => 40f + Mathf.Max(0f, discs.Min(d => new Vector2(x - d.X, z).magnitude - d.Radius));
 
-    private string Wall => Blueprint("#Pieces", "wood_wall;B;0;0;0;0;0;0;1;");
+    private string WallPath => Blueprint(Wall);
 
     [Fact]
     public void A_platform_needs_flat_ground_around_it_unless_only_the_fallback_pass_can_place_it()
     {
         Start(Discs((0f, 26f), (192f, 45f)));
         string name = Unique("dense");
-        Assert.True(Generator.Register(name, Wall, new LocationOptions { PlatformRadius = 15f, MaxTerrainDelta = 2f }));
+        Assert.True(Generator.Register(name, WallPath, new LocationOptions { PlatformRadius = 15f, MaxTerrainDelta = 2f }));
         ZNet.instance.ServerLoadWorld();
         ZoneSystem.instance.GenerateLocations();
         Assert.Equal(new Vector3(192f, 40f, 0f), Assert.Single(Instances(name)).m_position);
@@ -33,8 +33,8 @@ public class GenerationTests : GameTest
     {
         Start(Flat);
         string first = Unique("wide"), second = Unique("wide"), vanilla = Unique("vanilla");
-        Assert.True(Generator.Register(first, Wall, new LocationOptions { PlatformRadius = 60f }));
-        Assert.True(Generator.Register(second, Wall, new LocationOptions { PlatformRadius = 60f }));
+        Assert.True(Generator.Register(first, WallPath, new LocationOptions { PlatformRadius = 60f }));
+        Assert.True(Generator.Register(second, WallPath, new LocationOptions { PlatformRadius = 60f }));
         ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = vanilla });
         ZNet.instance.ServerLoadWorld();
         ZoneSystem.instance.GenerateLocations();
@@ -48,7 +48,7 @@ public class GenerationTests : GameTest
     {
         Start(Flat);
         string name = Unique("site");
-        Assert.True(Generator.Register(name, Wall, new LocationOptions
+        Assert.True(Generator.Register(name, WallPath, new LocationOptions
         {
             PlatformRadius = 10f, SmoothTerrain = true, ProtectionRadius = 12f, VegetationRadius = 14f, ClutterRadius = 16f
         }));

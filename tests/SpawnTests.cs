@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using MelteRo;
 using UnityEngine;
@@ -7,22 +6,6 @@ using Object = UnityEngine.Object;
 
 public class SpawnTests : GameTest
 {
-    private static ZDO[] Zdos(string prefab)
-    {
-        List<ZDO> zdos = new List<ZDO>();
-        int index = 0;
-        ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, zdos, ref index);
-        return zdos.ToArray();
-    }
-
-    private void Generate(string name, LocationOptions options, params string[] pieces)
-    {
-        Assert.True(Generator.Register(name, Blueprint(pieces), options));
-        ZNet.instance.ServerLoadWorld();
-        ZoneSystem.instance.GenerateLocations();
-        SpawnAround(name);
-    }
-
     [Fact]
     public void An_anchor_spawns_exactly_at_the_spawn_point_and_every_spawned_view_is_protected()
     {
@@ -73,7 +56,7 @@ public class SpawnTests : GameTest
         float Natural(float x) => 40f + Mathf.Max(0f, x) * 0.15f;
         Start((x, z) => Natural(x));
         string name = Unique("blend");
-        Generate(name, new LocationOptions { PlatformRadius = 10f, SmoothTerrain = true }, "#Pieces", "wood_wall;B;0;0;0;0;0;0;1;");
+        Generate(name, new LocationOptions { PlatformRadius = 10f, SmoothTerrain = true }, Wall);
         SiteRecord site = Assert.Single(Sites());
         Assert.Equal(40.75f, site.Center.y, 3);
         Assert.Equal(15f, site.Widths[0], 3);

@@ -76,6 +76,10 @@ namespace UnityEngine
         }
 
         public GameObject gameObject => this;
+
+        /// <summary>The first active object of that name in the scene.</summary>
+        public static GameObject Find(string name) =>
+            Scene.Roots.SelectMany(root => root.Search(typeof(Transform), false)).Select(t => t.gameObject).FirstOrDefault(o => o.name == name);
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
