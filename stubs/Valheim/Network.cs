@@ -136,6 +136,8 @@ public sealed class ZRpc
     private readonly ZNet m_owner;
     private ZRpc m_other;
     private readonly Dictionary<string, Delegate> m_handlers = new Dictionary<string, Delegate>();
+    /// <summary>Stand-in only: the calls this end has handled, in order.</summary>
+    public readonly List<string> m_received = new List<string>();
 
     /// <summary>An end of a connection; owner is the ZNet that handles what arrives here, if any.</summary>
     public ZRpc(ZNet owner) { m_owner = owner; }
@@ -148,6 +150,7 @@ public sealed class ZRpc
     {
         ZRpc target = m_other;
         if (target == null || !target.m_handlers.TryGetValue(method, out Delegate handler)) return;
+        target.m_received.Add(method);
         object[] arguments = new object[] { target }.Concat(parameters.Select(p => p is ZPackage package ? new ZPackage(package.GetArray()) : p)).ToArray();
         ZNet previous = ZNet.instance;
         if (target.m_owner != null) ZNet.instance = target.m_owner;
