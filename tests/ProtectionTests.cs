@@ -9,13 +9,6 @@ using Object = UnityEngine.Object;
 
 public class ProtectionTests : GameTest
 {
-    private static Color Paint(Vector3 point)
-    {
-        Heightmap map = Heightmap.FindHeightmap(point);
-        Vector3 vertex = point - map.transform.position + new Vector3(32f, 0f, 32f);
-        return map.GetPaintMask(Mathf.RoundToInt(vertex.x), Mathf.RoundToInt(vertex.z));
-    }
-
     private static float Distance(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
     [Fact]

@@ -29,14 +29,6 @@ public class SpawnTests : GameTest
             Assert.False(ZNetScene.instance.FindInstance(piece.m_uid).GetComponent<WearNTear>().ApplyDamage(5f));
     }
 
-    private static readonly string[] Snapshot =
-    {
-        "#Pieces", "wood_wall;B;0;0;0;0;0;0;1;",
-        "#TerrainHeight:0,0,0;0;2", "0;0;0;0;4;4;4", "0;0;0;0;4;4;4", "0;0;0;0;4;4;4",
-        "#TerrainPaint:0,0,0;0;2", "0:0:0:1;0:0:0:1;0:0:0:1;0:0:0:1;0:0:1:1;0:0:1:1;0:0:1:1",
-        "0:0:0:1;0:0:0:1;0:0:0:1;0:0:0:1;0:0:1:1;0:0:1:1;0:0:1:1", "0:0:0:1;0:0:0:1;0:0:0:1;0:0:0:1;0:0:1:1;0:0:1:1;0:0:1:1"
-    };
-
     [Fact]
     public void A_smooth_snapshot_site_spawns_at_its_site_height_and_saves_its_yaw()
     {
@@ -77,9 +69,7 @@ public class SpawnTests : GameTest
         Vector3 east = site.Center + yaw * new Vector3(5f, 0f, 0f), west = site.Center + yaw * new Vector3(-5f, 0f, 0f);
         Assert.Equal(44f, Ground(east), 2);
         Assert.Equal(40f, Ground(west), 2);
-        Heightmap map = Heightmap.FindHeightmap(east);
-        Vector3 vertex = east - map.transform.position + new Vector3(32f, 0f, 32f);
-        Assert.Equal(new Color(0f, 0f, 1f, 1f), map.GetPaintMask(Mathf.RoundToInt(vertex.x), Mathf.RoundToInt(vertex.z)));
+        Assert.Equal(new Color(0f, 0f, 1f, 1f), Paint(east));
 
         Object.Instantiate(ZNetScene.instance.GetPrefab("terrain_level"), east + yaw * new Vector3(0f, 0f, 3f) + Vector3.up * 10f, Quaternion.identity);
         Simulation.Run(1.5f);
