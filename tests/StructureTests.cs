@@ -18,8 +18,20 @@ public class StructureTests : GameTest
             .Select(ZDOMan.instance.GetZDO).Where(zdo => zdo.GetString("belbevan.location.parent") == identity).ToArray();
     }
 
+    private static ZDO Child(GameObject parent, string prefab) => Children(parent).Single(zdo => zdo.GetPrefab() == prefab.GetStableHashCode());
+
     private LocationOptions Options(string key, params string[] pieces) =>
         new LocationOptions { BlueprintPath = Blueprint(new[] { "#Pieces" }.Concat(pieces).ToArray()), ProtectPieces = true, StructureKey = key };
+
+    /// <summary>Starts the game and builds a structure under a new parent, waiting until its pieces exist.</summary>
+    private GameObject Build(ref GameObject holder, string key, params string[] pieces)
+    {
+        Start(Flat);
+        GameObject parent = Parent();
+        Assert.True(Structures.Update(ref holder, parent.transform, Options(key, pieces)));
+        Simulation.Run(2.5f);
+        return parent;
+    }
 
     private static GameObject Instance(ZDO zdo) => ZNetScene.instance.FindInstance(zdo.m_uid);
 
@@ -53,11 +65,8 @@ public class StructureTests : GameTest
     [Fact]
     public void A_changed_blueprint_retires_unmatched_pieces_once_their_storage_is_free()
     {
-        Start(Flat);
-        GameObject parent = Parent(), holder = null;
-        Assert.True(Structures.Update(ref holder, parent.transform, Options(null, Chest, Wall2)));
-        Simulation.Run(2.5f);
-        ZDO wall = Children(parent).Single(zdo => zdo.GetPrefab() == "wood_wall".GetStableHashCode());
+        GameObject holder = null, parent = Build(ref holder, null, Chest, Wall2);
+        ZDO wall = Child(parent, "wood_wall");
         ZDO chest = Children(parent).Single(zdo => zdo != wall);
         Container container = Instance(chest).GetComponent<Container>();
         container.m_items.AddRange(new[] { "Wood", "Wood" });
@@ -76,18 +85,15 @@ public class StructureTests : GameTest
     [Fact]
     public void A_recovery_filter_limits_which_storage_drops_its_contents()
     {
-        Start(Flat);
         Structures.SetContentRecoveryFilter("stands", type => type != typeof(Container));
-        GameObject parent = Parent(), holder = null;
-        Assert.True(Structures.Update(ref holder, parent.transform, Options("stands", Chest, "itemstand;B;0;0;-2;0;0;0;1;", "ArmorStand;B;0;0;-4;0;0;0;1;")));
-        Simulation.Run(2.5f);
+        GameObject holder = null, parent = Build(ref holder, "stands", Chest, "itemstand;B;0;0;-2;0;0;0;1;", "ArmorStand;B;0;0;-4;0;0;0;1;");
         foreach (ZDO zdo in Children(parent))
         {
             GameObject piece = Instance(zdo);
             if (piece.GetComponent<ItemHolder>() is ItemHolder items) items.m_items.Add("Wood");
             if (piece.GetComponent<ArmorStand>() is ArmorStand stand) stand.m_slots[1].m_item = "Wood";
         }
-        Instance(Children(parent).Single(zdo => zdo.GetPrefab() == "piece_chest_wood".GetStableHashCode())).GetComponent<Container>().SetInUse(true);
+        Instance(Child(parent, "piece_chest_wood")).GetComponent<Container>().SetInUse(true);
         Assert.True(Structures.Update(ref holder, parent.transform, Options("stands", Wall2)));
         Simulation.Run(2.5f);
         Assert.Equal("wood_wall".GetStableHashCode(), Assert.Single(Children(parent)).GetPrefab());
@@ -133,11 +139,8 @@ public class StructureTests : GameTest
     [Fact]
     public void Pieces_of_a_destroyed_root_are_retired_and_a_waiting_one_later_by_the_orphan_cleanup()
     {
-        Start(Flat);
-        GameObject parent = Parent(), holder = null;
-        Assert.True(Structures.Update(ref holder, parent.transform, Options(null, Chest, Wall2)));
-        Simulation.Run(2.5f);
-        ZDO chest = Children(parent).Single(zdo => zdo.GetPrefab() == "piece_chest_wood".GetStableHashCode());
+        GameObject holder = null, parent = Build(ref holder, null, Chest, Wall2);
+        ZDO chest = Child(parent, "piece_chest_wood");
         Instance(chest).GetComponent<Container>().SetInUse(true);
         ZDO[] pieces = Children(parent);
         ZNetScene.instance.Destroy(parent);
