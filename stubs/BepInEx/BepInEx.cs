@@ -28,7 +28,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -55,7 +54,7 @@ namespace BepInEx.Bootstrap
                 UnityEngine.Object.DontDestroyOnLoad(_manager);
             }
             _manager.SetActive(false);
-            PluginInfo info = new PluginInfo { Metadata = metadata, Instance = (BaseUnityPlugin)_manager.AddComponent(type) };
+            PluginInfo info = new PluginInfo { Instance = (BaseUnityPlugin)_manager.AddComponent(type) };
             PluginInfos[metadata.GUID] = info;
             _manager.SetActive(true);
             return info.Instance;
@@ -67,11 +66,10 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogInfo(object data) => Logger.Write("Info", SourceName, data);
-        public void LogWarning(object data) => Logger.Write("Warning", SourceName, data);
-        public void LogError(object data) => Logger.Write("Error", SourceName, data);
+        private readonly string _source;
+        public ManualLogSource(string sourceName) { _source = sourceName; }
+        public void LogWarning(object data) => Logger.Write("Warning", _source, data);
+        public void LogError(object data) => Logger.Write("Error", _source, data);
     }
 
     public static class Logger

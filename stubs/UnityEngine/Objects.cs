@@ -226,7 +226,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -249,7 +248,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 0.1f)
         {
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             foreach (MonoBehaviour behaviour in Scene.PendingStart.ToArray())
                 if (behaviour.isActiveAndEnabled && Scene.PendingStart.Remove(behaviour))

@@ -73,21 +73,17 @@ public sealed class ZDO
     public void Set(int hash, byte[] value) => Put(ZDOExtraData.Type.ByteArray, hash, value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
 
-    public float GetFloat(int hash, float fallback = 0f) => Get(ZDOExtraData.Type.Float, hash, fallback);
     public Vector3 GetVec3(int hash, Vector3 fallback) => Get(ZDOExtraData.Type.Vec3, hash, fallback);
     public bool GetVec3(int hash, out Vector3 value)
     {
         value = GetVec3(hash, Vector3.zero);
         return m_values.TryGetValue(ZDOExtraData.Type.Vec3, out Dictionary<int, object> table) && table.ContainsKey(hash);
     }
-    public Quaternion GetQuaternion(int hash, Quaternion fallback) => Get(ZDOExtraData.Type.Quat, hash, fallback);
     public int GetInt(int hash, int fallback = 0) => Get(ZDOExtraData.Type.Int, hash, fallback);
     public int GetInt(string name, int fallback = 0) => GetInt(name.GetStableHashCode(), fallback);
     public bool GetBool(int hash, bool fallback = false) => GetInt(hash, fallback ? 1 : 0) != 0;
     public bool GetBool(string name, bool fallback = false) => GetBool(name.GetStableHashCode(), fallback);
-    public long GetLong(int hash, long fallback = 0L) => Get(ZDOExtraData.Type.Long, hash, fallback);
     public string GetString(int hash, string fallback = "") => Get(ZDOExtraData.Type.String, hash, fallback);
     public string GetString(string name, string fallback = "") => GetString(name.GetStableHashCode(), fallback);
     public byte[] GetByteArray(int hash) => Get<byte[]>(ZDOExtraData.Type.ByteArray, hash, null);
@@ -101,7 +97,6 @@ public sealed class ZDO
     public void SetType(ObjectType type) => Type = type;
     public void SetDistant(bool distant) => Distant = distant;
 
-    public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long owner) => m_owner = owner;
@@ -191,13 +186,11 @@ public sealed class ZPackage
     public void Write(int value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(float value) => m_writer.Write(value);
-    public void Write(long value) => m_writer.Write(value);
     public void Write(Vector3 value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); }
     public string ReadString() => m_reader.ReadString();
     public int ReadInt() => m_reader.ReadInt32();
     public bool ReadBool() => m_reader.ReadBoolean();
     public float ReadSingle() => m_reader.ReadSingle();
-    public long ReadLong() => m_reader.ReadInt64();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;

@@ -29,7 +29,6 @@ public struct SoftReference<T> where T : UnityEngine.Object
     public SoftReference(T asset) { Asset = asset; m_loads = 0; }
     public T Asset { get; }
     public bool IsValid => Asset != null;
-    public bool IsLoaded => m_loads > 0;
     public void Load() => m_loads++;
     public void Release() => m_loads = Math.Max(0, m_loads - 1);
 }
