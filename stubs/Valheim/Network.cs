@@ -16,7 +16,6 @@ using UnityEngine;
 public sealed class World
 {
     internal static readonly Dictionary<long, World> Saved = new Dictionary<long, World>();
-    public long m_uid;
     internal readonly List<ZDO> m_zdos = new List<ZDO>();
     internal readonly List<(string Name, Vector3 Position, bool Placed)> m_locations = new List<(string, Vector3, bool)>();
     internal readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
@@ -52,7 +51,7 @@ public sealed class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerLoadWorld()
     {
-        if (!World.Saved.TryGetValue(m_worldUid, out World world)) world = new World { m_uid = m_worldUid };
+        if (!World.Saved.TryGetValue(m_worldUid, out World world)) world = new World();
         foreach (ZDO zdo in world.m_zdos)
         {
             zdo.m_owner = 0L;
@@ -64,7 +63,7 @@ public sealed class ZNet : MonoBehaviour
 
     public void SaveWorld()
     {
-        World world = new World { m_uid = m_worldUid };
+        World world = new World();
         world.m_zdos.AddRange(ZDOMan.instance.All());
         world.m_locations.AddRange(ZoneSystem.instance.m_locationInstances.Values.Select(i => (i.m_location.m_prefabName, i.m_position, i.m_placed)));
         world.m_generatedZones.UnionWith(ZoneSystem.instance.GeneratedZones);

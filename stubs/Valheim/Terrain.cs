@@ -61,7 +61,7 @@ public sealed class Heightmap : MonoBehaviour
         return true;
     }
 
-    /// <summary>Asks for a rebuild: now when the delay is 0, otherwise after that many seconds.</summary>
+    /// <summary>Asks for a rebuild: now when the delay is 0, otherwise after that many seconds. A paint-only poke rebuilds the whole map too.</summary>
     public void Poke(float delay, bool paintOnly = false)
     {
         if (delay <= 0f) { m_rebuildTime = -1f; Regenerate(); }
