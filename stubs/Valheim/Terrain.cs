@@ -90,7 +90,7 @@ public sealed class Heightmap : MonoBehaviour
     {
         foreach (TerrainModifier modifier in TerrainModifier.GetAllInstances().ToArray())
             if (modifier.enabled && TerrainVSModifier(modifier)) ApplyModifier(modifier);
-        TerrainComp.s_instances.Find(compiler => compiler && IsPointInside(compiler.transform.position))?.ApplyTo(this);
+        TerrainCompiler?.ApplyTo(this);
     }
 
     /// <summary>Levels the ground around the modifier to its height and, when it clears paint, paints it cleared.</summary>
@@ -115,10 +115,11 @@ public sealed class Heightmap : MonoBehaviour
         return Mathf.Abs(offset.x) <= reach && Mathf.Abs(offset.z) <= reach;
     }
 
+    private TerrainComp TerrainCompiler => TerrainComp.s_instances.Find(compiler => compiler && IsPointInside(compiler.transform.position));
+
     /// <summary>The zone's networked terrain compiler, created when it has none.</summary>
     public TerrainComp GetAndCreateTerrainCompiler() =>
-        TerrainComp.s_instances.Find(compiler => compiler && IsPointInside(compiler.transform.position))
-        ?? Instantiate(ZNetScene.instance.GetPrefab("_TerrainCompiler"), transform.position, Quaternion.identity).GetComponent<TerrainComp>();
+        TerrainCompiler ?? Instantiate(ZNetScene.instance.GetPrefab("_TerrainCompiler"), transform.position, Quaternion.identity).GetComponent<TerrainComp>();
 }
 
 public sealed class TerrainComp : MonoBehaviour
@@ -224,7 +225,7 @@ public sealed class ClutterSystem : MonoBehaviour
     public void GenerateVegPatch(Vector2s zone)
     {
         List<Vector3> grass = new List<Vector3>();
-        Vector3 corner = ZoneSystem.GetZonePos(zone) - new Vector3(ZoneSystem.ZoneSize / 2f, 0f, ZoneSystem.ZoneSize / 2f);
+        Vector3 corner = ZoneSystem.GetZoneCorner(zone);
         for (float x = 2f; x < ZoneSystem.ZoneSize; x += 4f)
             for (float z = 2f; z < ZoneSystem.ZoneSize; z += 4f)
                 if (GetGroundInfo(corner + new Vector3(x, 0f, z), out Vector3 ground)) grass.Add(ground);

@@ -116,6 +116,7 @@ public sealed class ZoneSystem : MonoBehaviour
         new Vector2s(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
 
     public static Vector3 GetZonePos(Vector2s zone) => new Vector3(zone.x * ZoneSize, 0f, zone.y * ZoneSize);
+    internal static Vector3 GetZoneCorner(Vector2s zone) => GetZonePos(zone) - new Vector3(ZoneSize / 2f, 0f, ZoneSize / 2f);
 
     public List<LocationInstance> GetLocationList() => m_locationInstances.Values.ToList();
     public bool IsZoneLoaded(Vector2s zone) => Heightmap.FindHeightmap(GetZonePos(zone)) != null;
@@ -245,7 +246,7 @@ public sealed class ZoneSystem : MonoBehaviour
             .Where(i => i.m_location.m_clearArea && Math.Abs(GetZone(i.m_position).x - zone.x) <= 1 && Math.Abs(GetZone(i.m_position).y - zone.y) <= 1)
             .Select(i => new ClearArea { m_center = i.m_position, m_radius = i.m_location.m_exteriorRadius }).ToList();
         GameObject bush = ZNetScene.instance.GetPrefab("Bush");
-        Vector3 corner = GetZonePos(zone) - new Vector3(ZoneSize / 2f, 0f, ZoneSize / 2f);
+        Vector3 corner = GetZoneCorner(zone);
         for (float x = 4f; x < ZoneSize; x += 8f)
             for (float z = 4f; z < ZoneSize; z += 8f)
             {
