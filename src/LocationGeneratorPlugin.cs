@@ -11,6 +11,7 @@ using HarmonyLib;
 namespace MelteRo;
 
 [BepInPlugin(Guid, "MelteRo", Version)]
+[BepInDependency("server_devcommands", BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class LocationGeneratorPlugin : BaseUnityPlugin
 {
     internal const string Guid = "MelteRo.LocationGenerator";

@@ -105,6 +105,6 @@ public class TerrainRuleTests
     [Fact]
     public void Blend_weight_runs_smoothly_from_the_platform_edge_to_the_outer_edge()
     {
-        Assert.Equal(new[] { 0f, 0f, 0.5f, 1f, 1f }, new[] { -1f, 0f, 0.5f, 1f, 2f }.Select(BlendProfile.Weight));
+        Assert.Equal(new[] { 0f, 0f, 0.15625f, 0.5f, 1f, 1f }, new[] { -1f, 0f, 0.25f, 0.5f, 1f, 2f }.Select(BlendProfile.Weight));
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Stand-in for BepInEx: the plugin attribute and base class, logging to the console (every line
+ * Stand-in for BepInEx: the plugin and dependency attributes and the base class, logging to the console (every line
  * also kept in Logger.Messages for the host to read), Paths.ConfigPath set by the host, and the
  * chainloader's loading of a plugin type into Chainloader.PluginInfos under its GUID.
  */
@@ -16,8 +16,16 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
+    }
+
+    /// <summary>Declares a plugin this one loads after; the stand-in chainloader loads in the order the host calls it.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        [Flags]
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public BepInDependency(string dependencyGUID, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -30,8 +30,6 @@ namespace UnityEngine
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         internal Object ShallowCopy() => (Object)MemberwiseClone();
 
-        public static GameObject Instantiate(GameObject original) => Instantiate(original, null, false);
-
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
             GameObject clone = Scene.Clone(original, null, true);
@@ -41,14 +39,10 @@ namespace UnityEngine
             return clone;
         }
 
+        /// <summary>Every caller passes worldPositionStays false: the clone keeps the original's local transform.</summary>
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
             GameObject clone = Scene.Clone(original, parent, true);
-            if (parent != null && worldPositionStays)
-            {
-                clone.transform.position = original.transform.position;
-                clone.transform.rotation = original.transform.rotation;
-            }
             Scene.Wake(clone);
             return clone;
         }
@@ -74,8 +68,6 @@ namespace UnityEngine
             m_components.Add(transform);
             Scene.Roots.Add(this);
         }
-
-        public GameObject gameObject => this;
 
         /// <summary>The first active object of that name in the scene.</summary>
         public static GameObject Find(string name) =>
@@ -133,10 +125,6 @@ namespace UnityEngine
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public T GetComponent<T>() where T : Component => m_gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() where T : Component => m_gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) where T : Component => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : Component => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentInChildren(type, includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentsInChildren(type, includeInactive);
     }
 
     public sealed class Transform : Component

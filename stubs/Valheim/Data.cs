@@ -35,9 +35,7 @@ public readonly struct ZDOID : IEquatable<ZDOID>
     public readonly uint ID;
     public ZDOID(long user, uint id) { UserID = user; ID = id; }
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
-    public override bool Equals(object other) => other is ZDOID id && Equals(id);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
-    public override string ToString() => $"{UserID}:{ID}";
 }
 
 public sealed class ZDO
@@ -116,15 +114,11 @@ public static class ZDOExtraData
 public sealed class ZDOMan
 {
     public static ZDOMan instance;
-    internal readonly Dictionary<ZDOID, ZDO> m_objects;
+    internal readonly Dictionary<ZDOID, ZDO> m_objects = new Dictionary<ZDOID, ZDO>();
     private readonly long m_sessionID;
     private uint m_nextUid = 1;
 
-    public ZDOMan(long sessionID, Dictionary<ZDOID, ZDO> saved = null)
-    {
-        m_sessionID = sessionID;
-        m_objects = saved ?? new Dictionary<ZDOID, ZDO>();
-    }
+    public ZDOMan(long sessionID) { m_sessionID = sessionID; }
 
     public static long GetSessionID() => instance?.m_sessionID ?? 0L;
 

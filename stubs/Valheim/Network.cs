@@ -99,13 +99,7 @@ public sealed class ZNet : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SendPeerInfo(ZRpc rpc, string password = "")
-    {
-        ZPackage info = new ZPackage();
-        info.Write(m_isServer);
-        info.Write(password);
-        rpc.Invoke("PeerInfo", info);
-    }
+    private void SendPeerInfo(ZRpc rpc) => rpc.Invoke("PeerInfo", new ZPackage());
 
     /// <summary>Accepts the peer; the server answers with its own peer info.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -23,14 +23,14 @@ public struct Vector2s : IEquatable<Vector2s>
 }
 
 /// <summary>A reference to an asset that is loaded on demand; invalid when it names no asset.</summary>
+/// <summary>The asset is always held in memory here, so Load and Release have nothing to do.</summary>
 public struct SoftReference<T> where T : UnityEngine.Object
 {
-    private int m_loads;
-    public SoftReference(T asset) { Asset = asset; m_loads = 0; }
+    public SoftReference(T asset) { Asset = asset; }
     public T Asset { get; }
     public bool IsValid => Asset != null;
-    public void Load() => m_loads++;
-    public void Release() => m_loads = Math.Max(0, m_loads - 1);
+    public void Load() { }
+    public void Release() { }
 }
 
 public sealed class WorldGenerator
