@@ -22,8 +22,10 @@ public struct Vector2s : IEquatable<Vector2s>
     public override string ToString() => $"({x}, {y})";
 }
 
-/// <summary>A reference to an asset that is loaded on demand; invalid when it names no asset.</summary>
-/// <summary>The asset is always held in memory here, so Load and Release have nothing to do.</summary>
+/// <summary>
+/// A reference to an asset that is loaded on demand; invalid when it names no asset. The asset is
+/// always held in memory here, so Load and Release have nothing to do.
+/// </summary>
 public struct SoftReference<T> where T : UnityEngine.Object
 {
     public SoftReference(T asset) { Asset = asset; }
