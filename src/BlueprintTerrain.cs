@@ -43,10 +43,10 @@ internal sealed class BlueprintTerrain
             if (parts.Length != 3) throw new FormatException("Invalid blueprint terrain header.");
             var centerParts = parts[0].Split(',');
             if (centerParts.Length != 3) throw new FormatException("Invalid blueprint terrain center.");
-            // The grid center uses the first two center components; the third is parsed only so
+            // The grid center uses the horizontal x and z components; the height is parsed only so
             // that a malformed or non-finite value still throws.
-            var center = new Vector2(Number(centerParts[0]), Number(centerParts[1]));
-            Number(centerParts[2]);
+            var center = new Vector2(Number(centerParts[0]), Number(centerParts[2]));
+            Number(centerParts[1]);
             float yaw = Number(parts[1]), spacing = Number(parts[2]);
             // A section with no data rows, or with a spacing of zero or less, is rejected.
             if (spacing <= 0f || rows.Count == 0) throw new FormatException("Invalid blueprint terrain grid.");

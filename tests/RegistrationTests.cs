@@ -89,7 +89,7 @@ public class RegistrationTests : GameTest
     {
         Start(Flat);
         string name = Unique("snapshot");
-        string path = Blueprint("#Pieces", "wood_wall;B;0;0;0;0;0;0;1;", "#TerrainHeight:0,0,0;0;2", "1;1;1", "1;2;1", "1;1;1");
+        string path = Blueprint("#Pieces", "wood_wall;B;0;0;0;0;0;0;1;", "#TerrainHeight:0,5,0;0;2", "1;1;1", "1;2;1", "1;1;1");
         Assert.True(Generator.Register(name, path, new LocationOptions { PlatformRadius = 2f, TerrainHeight = true }));
         ZNet.instance.ServerLoadWorld();
         ZoneSystem.instance.GenerateLocations();
