@@ -1175,9 +1175,9 @@ namespace MelteRo
                     if (distance > outer) continue;
                     if (distance <= inner) { map.SetHeight(x, z, datum); continue; }
                     if (profile == null) continue;
-                    float width2 = profile.Width(dx, dz);
-                    if (distance >= inner + width2) continue;
-                    float blend = BlendProfile.Weight((distance - inner) / width2);
+                    float blendWidth = profile.Width(dx, dz);
+                    if (distance >= inner + blendWidth) continue;
+                    float blend = BlendProfile.Weight((distance - inner) / blendWidth);
                     float value = Mathf.Lerp(datum, map.GetHeight(x, z), blend);
                     map.SetHeight(x, z, value);
                 }
@@ -1273,8 +1273,8 @@ namespace MelteRo
                                         && heights.Sample(position, heightGrid, datum, out float value))
                                         patch.Heights.Add(index, origin.y + value - corner.y);
                                 }
-                                if (paint != null && paint.SampleNearest(map.VertexMaskToWorld(column, row) - origin, paintGrid, out Color value2))
-                                    patch.Colors.Add(index, value2);
+                                if (paint != null && paint.SampleNearest(map.VertexMaskToWorld(column, row) - origin, paintGrid, out Color color))
+                                    patch.Colors.Add(index, color);
                             }
                         if (patch.Heights.Count > 0 || patch.Colors.Count > 0) patches.Add(patch);
                     }
