@@ -231,12 +231,12 @@ public sealed class BlueprintData
             }
             // Sections are read in this fixed order, which puts Longs before Strings even though
             // their flag values run the other way, so the data must be laid out in this order.
-            Read(Floats, () => (object)reader.ReadSingle());
-            Read(Vec3, () => (object)new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
-            Read(Quats, () => (object)new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
-            Read(Ints, () => (object)reader.ReadInt32());
-            Read(Longs, () => (object)reader.ReadInt64());
-            Read(Strings, () => (object)reader.ReadString());
+            Read(Floats, () => reader.ReadSingle());
+            Read(Vec3, () => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
+            Read(Quats, () => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
+            Read(Ints, () => reader.ReadInt32());
+            Read(Longs, () => reader.ReadInt64());
+            Read(Strings, () => reader.ReadString());
             Read(Bytes, () =>
             {
                 int length = reader.ReadInt32();
@@ -244,7 +244,7 @@ public sealed class BlueprintData
                 // an array larger than the data.
                 if (length < 0 || length > stream.Length - stream.Position)
                     throw new FormatException("Invalid blueprint byte array length");
-                return (object)reader.ReadBytes(length);
+                return reader.ReadBytes(length);
             });
             // Every byte must be consumed; leftover data means the layout did not match the flags.
             if (stream.Position != stream.Length)

@@ -1223,7 +1223,7 @@ namespace MelteRo
                 // Every reflected member needed by the requested kinds of data must exist, or the
                 // call throws before touching anything.
                 if (Load == null || Save == null || Operations == null || LastOpPoint == null || LastOpRadius == null
-                    || ((heights != null) && (ModifiedHeight == null || LevelDelta == null || SmoothDelta == null))
+                    || (heights != null && (ModifiedHeight == null || LevelDelta == null || SmoothDelta == null))
                     || (paint != null && (ModifiedPaint == null || PaintMask == null || SnowSettled == null)))
                     throw new InvalidOperationException("This Valheim version does not support the required terrain editing methods.");
 
