@@ -17,7 +17,7 @@ internal static class Handshake
 {
     private const string Rpc = "MelteRo_Build";
     private const int Protocol = 3;
-    private const string Version = "1.0.0";
+    private const string Version = LocationGeneratorPlugin.Version;
 
     [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
     private static class Register
