@@ -823,8 +823,8 @@ namespace MelteRo
         }
 
         /// <summary>
-        /// LargestRadius falls back to 25 when there are no locations. Managed lists managed
-        /// instances present at this moment.
+        /// LargestRadius falls back to the maximum placement radius, 25, when there are no
+        /// locations. Managed lists managed instances present at this moment.
         /// </summary>
         private static SelectionStats CreateStats(ZoneSystem system, ZoneSystem.ZoneLocation location, bool dense)
         {
@@ -833,7 +833,7 @@ namespace MelteRo
                 System = system,
                 Location = location,
                 PreferDense = dense,
-                LargestRadius = system.m_locations.Where(current => current != null).Select(Footprint).DefaultIfEmpty(25f).Max(),
+                LargestRadius = system.m_locations.Where(current => current != null).Select(Footprint).DefaultIfEmpty(Definition.MaximumPlacementRadius).Max(),
                 Generated = (HashSet<Vector2s>)GeneratedZones.GetValue(system),
                 Managed = system.GetLocationList().Where(current => Find(current.m_location) != null).ToArray()
             };
